@@ -1,0 +1,58 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace RaportDobowy
+{
+    public static class Program
+    {
+        public const string Wersja = "1.0";
+
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            bool jestPierwszy;
+            // A named, initially owned mutex allows one running copy per session. The using holds
+            // it until the message loop ends.
+            using (var mutex = new Mutex(true, "RaportDobowyFiskalny_JednaKopia", out jestPierwszy))
+            {
+                if (!jestPierwszy)
+                {
+                    MessageBox.Show("Program jest już uruchomiony - jego ikona jest przy zegarze systemowym.",
+                        "Strażnik Raportu Dobowego", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
+                }
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+
+                string katalog = AppDomain.CurrentDomain.BaseDirectory;
+                Konfiguracja konfig = Konfiguracja.Wczytaj(katalog);
+                Log.Plik = konfig.PlikLogu;
+                Log.Info("Start programu. " + konfig.OpisPolaczenia() + ", godzina raportu " + konfig.GodzinaRaportu.ToString(@"hh\:mm"));
+                MenedzerLicencji menedzer = new MenedzerLicencji(katalog);
+                menedzer.Przelicz();
+                Log.Info("Licencja: " + menedzer.Komunikat);
+                // Set before the scheduler is built and started, so Harmonogram has the manager
+                // from its first run.
+                Harmonogram.Licencje = menedzer;
+                Harmonogram harmonogram = new Harmonogram(konfig);
+                OknoGlowne okno = new OknoGlowne(konfig, harmonogram, menedzer);
+                harmonogram.Start();
+
+                // Only the first argument is checked, case-insensitively.
+                bool doZasobnika = args.Length > 0 && args[0].ToLowerInvariant() == "--ukryty";
+                if (doZasobnika)
+                {
+                    // Reading Handle creates the window handle without showing the form, so it can
+                    // receive BeginInvoke calls. Run() without a form then keeps the loop alive.
+                    var uch = okno.Handle;
+                    Application.Run();
+                }
+                else
+                {
+                    Application.Run(okno);
+                }
+            }
+        }
+    }
+}
