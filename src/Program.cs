@@ -11,6 +11,15 @@ namespace RaportDobowy
         [STAThread]
         public static void Main(string[] args)
         {
+            // --diagnostyka "polecenie": surowe polecenie do drukarki, odpowiedź w okienku. Przed
+            // mutexem, więc działa także obok programu pracującego w zasobniku.
+            if (args.Length > 1 && args[0].ToLowerInvariant() == "--diagnostyka")
+            {
+                Konfiguracja konfigDiag = Konfiguracja.Wczytaj(AppDomain.CurrentDomain.BaseDirectory);
+                Log.Plik = konfigDiag.PlikLogu;
+                MessageBox.Show(Harmonogram.DiagnostykaRaw(konfigDiag, args[1]), "Diagnostyka");
+                return;
+            }
             bool jestPierwszy;
             // A named, initially owned mutex allows one running copy per session. The using holds
             // it until the message loop ends.
@@ -37,15 +46,16 @@ namespace RaportDobowy
                 Harmonogram.Licencje = menedzer;
                 Harmonogram harmonogram = new Harmonogram(konfig);
                 OknoGlowne okno = new OknoGlowne(konfig, harmonogram, menedzer);
+                // Reading Handle creates the window handle without showing the form, so it can
+                // receive BeginInvoke calls, the log lines of the scheduler's first run included.
+                var uch = okno.Handle;
                 harmonogram.Start();
 
                 // Only the first argument is checked, case-insensitively.
                 bool doZasobnika = args.Length > 0 && args[0].ToLowerInvariant() == "--ukryty";
                 if (doZasobnika)
                 {
-                    // Reading Handle creates the window handle without showing the form, so it can
-                    // receive BeginInvoke calls. Run() without a form then keeps the loop alive.
-                    var uch = okno.Handle;
+                    // Run() without a form then keeps the loop alive.
                     Application.Run();
                 }
                 else

@@ -7,6 +7,9 @@ namespace RaportDobowy
         /// <summary>Polski Windows (CP1250) - kodowanie tekstu ramek drukarek fiskalnych.</summary>
         public static readonly Encoding Cp1250 = Encoding.GetEncoding(1250);
 
+        /// <summary>Początek i koniec ramki (pokazywane przez Czytelnie jako [STX] i [ETX]).</summary>
+        public const byte STX = 0x02, ETX = 0x03;
+
         /// <summary>Rozwija sterujące bajty na czytelne nawiasy, np. [ESC].</summary>
         public static string Czytelnie(byte[] dane)
         {
