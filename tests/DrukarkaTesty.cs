@@ -31,6 +31,7 @@ namespace RaportDobowy.Testy
                     Konfiguracja k = kat.Konfiguracja(protokol, drukarka.Port);
                     Assert.True(Harmonogram.TestPolaczenia(k));
                     Assert.Contains("Połączenie z drukarką działa.", kat.Dziennik());
+                    Assert.Contains(odczytany, przekazane);
 
                     Assert.True(Harmonogram.DrukujRaport(k, DateTime.Today));
                     Assert.Equal(DateTime.Today, Harmonogram.OstatniRaport(k));
