@@ -54,8 +54,7 @@ namespace RaportDobowy.Testy
                     d.OstatniRaport = DateTime.Today;   // drukarka odmówi drugiego raportu
                     k.LiczbaProb = 1;
                     k.EmailWlaczony = true;
-                    k.SmtpHost = "127.0.0.1"; k.SmtpPort = smtp.Port; k.SmtpSsl = false;
-                    k.EmailOd = "sklep@example.com"; k.EmailDo = "szef@example.com";
+                    smtp.Ustaw(k);
                 }, (kat, d) =>
                 {
                     Assert.True(kat.CzekajNaLog("Wysłano powiadomienie e-mail o nieudanym raporcie.", 30));

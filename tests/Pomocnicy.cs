@@ -116,6 +116,13 @@ namespace RaportDobowy.Testy
 
         public int Port { get { return ((IPEndPoint)nasluch.LocalEndpoint).Port; } }
 
+        /// <summary>Kieruje e-mail z ustawień do tego serwera (bez SSL), od sklepu do szefa.</summary>
+        public void Ustaw(Konfiguracja k)
+        {
+            k.SmtpHost = "127.0.0.1"; k.SmtpPort = Port; k.SmtpSsl = false;
+            k.EmailOd = "sklep@example.com"; k.EmailDo = "szef@example.com";
+        }
+
         public SerwerSmtp()
         {
             nasluch.Start();

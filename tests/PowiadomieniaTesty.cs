@@ -6,11 +6,10 @@ namespace RaportDobowy.Testy
 {
     public class PowiadomieniaTesty
     {
-        private static Konfiguracja Poczta(Katalog kat, int port)
+        private static Konfiguracja Poczta(Katalog kat, SerwerSmtp smtp)
         {
             Konfiguracja k = kat.Konfiguracja("POSNET", 1);
-            k.SmtpHost = "127.0.0.1"; k.SmtpPort = port; k.SmtpSsl = false;
-            k.EmailOd = "sklep@example.com"; k.EmailDo = "szef@example.com";
+            smtp.Ustaw(k);
             return k;
         }
 
@@ -20,7 +19,7 @@ namespace RaportDobowy.Testy
             using (var kat = new Katalog())
             using (var smtp = new SerwerSmtp())
             {
-                Assert.Null(Powiadomienia.WyslijTestowy(Poczta(kat, smtp.Port)));
+                Assert.Null(Powiadomienia.WyslijTestowy(Poczta(kat, smtp)));
                 string wiadomosc = smtp.Odkodowana(0);
                 Assert.Contains("Subject: Test powiadomień - Raport dobowy", wiadomosc);
                 Assert.Contains("Jeśli ją otrzymałeś, powiadomienia e-mail działają.", wiadomosc);
@@ -37,7 +36,7 @@ namespace RaportDobowy.Testy
                 var braki = new Action<Konfiguracja>[] { k => k.SmtpHost = "", k => k.EmailOd = "", k => k.EmailDo = "" };
                 foreach (var brak in braki)
                 {
-                    Konfiguracja k = Poczta(kat, smtp.Port);
+                    Konfiguracja k = Poczta(kat, smtp);
                     brak(k);
                     Assert.Equal("Nieuzupełnione ustawienia e-mail (serwer, nadawca, odbiorca).", Powiadomienia.WyslijTestowy(k));
                 }

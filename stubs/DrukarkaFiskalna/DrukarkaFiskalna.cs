@@ -100,8 +100,7 @@ namespace RaportDobowy.Zastepniki
                 if (!Kompletna(ramka)) continue;
                 bufor.Clear();
                 Wypisz("<- ", ramka);
-                byte[] odp;
-                lock (this) odp = Odpowiedz(ramka);
+                byte[] odp = Odpowiedz(ramka);
                 if (odp == null) continue;
                 Wypisz("-> ", odp);
                 s.Write(odp, 0, odp.Length);
