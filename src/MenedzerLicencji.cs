@@ -386,8 +386,9 @@ namespace RaportDobowy
                 // WyslijTestowy returns null on success and an error text otherwise.
                 string blad = Powiadomienia.WyslijTestowy(tymcz);
                 // The result is passed back through BeginInvoke because the controls may only be
-                // changed on the UI thread.
-                this.BeginInvoke(new System.Action(delegate
+                // changed on the UI thread. If the dialog was closed meanwhile, it has no handle
+                // and the result is dropped.
+                try { this.BeginInvoke(new System.Action(delegate
                 {
                     btnTest.Enabled = true;
                     btnTest.Text = "Wyślij testowy e-mail";
@@ -397,7 +398,8 @@ namespace RaportDobowy
                     else
                         System.Windows.Forms.MessageBox.Show(this, "Nie udało się wysłać:\n\n" + blad + "\n\nSprawdź serwer, port, SSL, login i hasło.",
                             "Błąd e-mail", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                }));
+                })); }
+                catch (System.InvalidOperationException) { }
             });
         }
     }

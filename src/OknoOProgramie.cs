@@ -151,8 +151,9 @@ namespace RaportDobowy
                 // handled like an empty number below.
                 try { nr = Harmonogram.OdczytajNumer(k); } catch { }
                 // Controls may only be touched on the thread that created them, so the result is
-                // marshalled back with BeginInvoke.
-                BeginInvoke(new Action(() =>
+                // marshalled back with BeginInvoke. If the window was closed meanwhile, it has no
+                // handle and the result is dropped.
+                try { BeginInvoke(new Action(() =>
                 {
                     btnOdczytaj.Enabled = true; btnOdczytaj.Text = "Odczytaj z drukarki";
                     OdswiezStan();
@@ -171,7 +172,8 @@ namespace RaportDobowy
                         "Odczytany numer unikatowy: " + nr + "\n\n" +
                         "Numer skopiowano do schowka. Przy zakupie licencji podaj sprzedawcy DOKŁADNIE tę wartość (może różnić się od numeru z wydruku - do licencji liczy się to, co odczytuje program).",
                         "Numer unikatowy", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }));
+                })); }
+                catch (InvalidOperationException) { }
             });
         }
 
