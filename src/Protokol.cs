@@ -223,7 +223,7 @@ namespace RaportDobowy
 
         public override bool TestPolaczenia(Transport t)
         {
-            byte[] ramka = { 0x1B, 0x35 };   // ESC '5'
+            byte[] ramka = { ESC, 0x35 };    // ESC '5'
             t.Wyczysc();
             Log.Debug("-> " + Tekst.Czytelnie(ramka));
             t.Wyslij(ramka);
@@ -247,7 +247,7 @@ namespace RaportDobowy
         {
             try
             {
-                byte[] ramka = { 0x1B, 0x71 };    // ESC 'q'
+                byte[] ramka = { ESC, 0x71 };    // ESC 'q'
                 t.Wyczysc();
                 Log.Debug("-> " + Tekst.Czytelnie(ramka));
                 t.Wyslij(ramka);
