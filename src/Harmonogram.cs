@@ -216,8 +216,8 @@ namespace RaportDobowy
                         if (!string.IsNullOrEmpty(nr))
                         {
                             Log.Info("Numer unikatowy drukarki: " + nr);
-                            var p0 = PoOdczycieNumeru;
-                            if (p0 != null) p0(nr);
+                            var p = PoOdczycieNumeru;
+                            if (p != null) p(nr);
                         }
                         else
                             Log.Info("Nie udało się odczytać numeru unikatowego dla tego protokołu/modelu.");
