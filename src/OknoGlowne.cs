@@ -122,13 +122,13 @@ namespace RaportDobowy
             dtpGodzina.ShowUpDown = true;
             dtpGodzina.SetBounds(125, 24, 70, 23);
             gH.Controls.Add(dtpGodzina);
-            chkAuto = Pole_Wyboru(gH, "Drukuj raport automatycznie", 230, 26, 220);
+            chkAuto = PoleWyboru(gH, "Drukuj raport automatycznie", 230, 26, 220);
             string[] nazwyDni = { "Pn", "Wt", "Śr", "Cz", "Pt", "So", "Nd" };
             chkDni = new CheckBox[7];
             Etykieta(gH, "Dni:", 15, 58);
             for (int i = 0; i < 7; i++)
-                chkDni[i] = Pole_Wyboru(gH, nazwyDni[i], 60 + i * 50, 56, 48);
-            chkAutostart = Pole_Wyboru(gH, "Uruchamiaj program razem z Windows (w tle, ikona przy zegarze)", 15, 84, 450);
+                chkDni[i] = PoleWyboru(gH, nazwyDni[i], 60 + i * 50, 56, 48);
+            chkAutostart = PoleWyboru(gH, "Uruchamiaj program razem z Windows (w tle, ikona przy zegarze)", 15, 84, 450);
 
             // ---- przyciski ----
             btnZapisz = Przycisk("Zapisz ustawienia", 10, 350, 180);
@@ -237,7 +237,7 @@ namespace RaportDobowy
             r.Controls.Add(c);
             return c;
         }
-        private CheckBox Pole_Wyboru(Control r, string t, int x, int y, int w)
+        private CheckBox PoleWyboru(Control r, string t, int x, int y, int w)
         {
             CheckBox k = new CheckBox();
             k.Text = t; k.SetBounds(x, y, w, 22);
@@ -274,7 +274,7 @@ namespace RaportDobowy
             dtpGodzina.Value = DateTime.Today.Add(k.GodzinaRaportu);
             chkAuto.Checked = k.AutomatyczneDrukowanie;
             for (int i = 0; i < 7; i++)
-                chkDni[i].Checked = k.DniTygodnia.Contains((DayOfWeek)(((i + 1) % 7)));
+                chkDni[i].Checked = k.DniTygodnia.Contains((DayOfWeek)((i + 1) % 7));
             chkAutostart.Checked = CzyAutostart();
             UstawDostepnosc();
             wczytywanie = false;
@@ -330,7 +330,7 @@ namespace RaportDobowy
             // status then shows "nie wybrano dni".
             k.DniTygodnia.Clear();
             for (int i = 0; i < 7; i++)
-                if (chkDni[i].Checked) k.DniTygodnia.Add((DayOfWeek)(((i + 1) % 7)));
+                if (chkDni[i].Checked) k.DniTygodnia.Add((DayOfWeek)((i + 1) % 7));
             return k;
         }
 
