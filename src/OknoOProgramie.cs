@@ -56,8 +56,8 @@ namespace RaportDobowy
             y += 10;
 
             // A 2-pixel-high Fixed3D label serves as a horizontal separator line.
-            var l1 = new Label { BorderStyle = BorderStyle.Fixed3D };
-            l1.SetBounds(15, y, 490, 2); Controls.Add(l1); y += 12;
+            var linia = new Label { BorderStyle = BorderStyle.Fixed3D };
+            linia.SetBounds(15, y, 490, 2); Controls.Add(linia); y += 12;
 
             Tytul("Licencja", ref y, 10, FontStyle.Bold);
             lblStan = new Label(); lblStan.SetBounds(15, y, 490, 40);
@@ -89,10 +89,10 @@ namespace RaportDobowy
             btnZamknij.Click += (s, e) => Close(); Controls.Add(btnZamknij);
             y += 42;
 
-            var lhint = new Label();
-            lhint.SetBounds(15, y, 490, 34); lhint.ForeColor = Color.DimGray;
-            lhint.Text = "Numer unikatowy to indywidualny numer drukarki. Podaj go sprzedawcy przy zakupie licencji.";
-            Controls.Add(lhint);
+            var podpowiedz = new Label();
+            podpowiedz.SetBounds(15, y, 490, 34); podpowiedz.ForeColor = Color.DimGray;
+            podpowiedz.Text = "Numer unikatowy to indywidualny numer drukarki. Podaj go sprzedawcy przy zakupie licencji.";
+            Controls.Add(podpowiedz);
         }
 
         private void Tytul(string t, ref int y, float rozmiar, FontStyle styl)
